@@ -25,7 +25,7 @@ internal static class Protocol
     /// These readers return the fallback when the element is not an object, the property is absent,
     /// or it has another JSON kind.
     /// </summary>
-    public static string S(JsonElement e, string name, string fallback = "") =>
+    public static string S(this JsonElement e, string name, string fallback = "") =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? fallback : fallback;
 
     public static int I(JsonElement e, string name, int fallback = 0) =>
