@@ -17,7 +17,7 @@ internal class StandInOutput : IWavePlayer
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
     public float Volume { get; set; } = 1;
     public PlaybackState PlaybackState => state;
-    public WaveFormat OutputWaveFormat => provider?.WaveFormat ?? throw new InvalidOperationException("Not initialised.");
+    public WaveFormat OutputWaveFormat => provider!.WaveFormat;
 
     public void Init(IWaveProvider waveProvider)
     {
@@ -30,7 +30,6 @@ internal class StandInOutput : IWavePlayer
     {
         lock (gate)
         {
-            if (provider is null) throw new InvalidOperationException("Init must be called before Play.");
             if (state == PlaybackState.Playing) return;
             thread?.Join();
             state = PlaybackState.Playing;
@@ -44,7 +43,7 @@ internal class StandInOutput : IWavePlayer
         lock (gate)
         {
             if (state == PlaybackState.Playing) state = PlaybackState.Paused;
-            if (thread != Thread.CurrentThread) thread?.Join();
+            thread?.Join();
         }
     }
 
@@ -54,7 +53,7 @@ internal class StandInOutput : IWavePlayer
         {
             if (state == PlaybackState.Stopped) return;
             state = PlaybackState.Stopped;
-            if (thread != Thread.CurrentThread) thread?.Join();
+            thread?.Join();
         }
         PlaybackStopped?.Invoke(this, new StoppedEventArgs());
     }
@@ -92,7 +91,7 @@ internal class StandInOutput : IWavePlayer
         state = PlaybackState.Stopped;
         lock (gate)
         {
-            if (thread != Thread.CurrentThread) thread?.Join();
+            thread?.Join();
             capture?.Dispose();
             capture = null;
         }

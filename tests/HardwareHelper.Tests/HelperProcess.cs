@@ -51,7 +51,7 @@ internal sealed class HelperProcess : IDisposable
         while (true)
         {
             var line = Next();
-            if (line["eventType"] != null) lock (events) events.Add(line);
+            if (line["eventType"] != null) events.Add(line);
             else if (line["id"]?.GetValue<long>() == id) return line;
         }
     }
@@ -71,17 +71,14 @@ internal sealed class HelperProcess : IDisposable
     }
 
     /// <summary>Takes the events seen so far and those that come within the wait.</summary>
-    public List<JsonNode> Events(int waitMs = 0)
+    public List<JsonNode> Events(int waitMs)
     {
         var end = Environment.TickCount64 + waitMs;
         while (Environment.TickCount64 < end && lines.TryTake(out var line, (int)Math.Max(1, end - Environment.TickCount64)))
-            lock (events) events.Add(line);
-        lock (events)
-        {
-            var taken = events.ToList();
-            events.Clear();
-            return taken;
-        }
+            events.Add(line);
+        var taken = events.ToList();
+        events.Clear();
+        return taken;
     }
 
     public JsonNode WaitEvent(string type, Func<JsonNode, bool>? match = null, int timeoutMs = 10000)
@@ -89,17 +86,14 @@ internal sealed class HelperProcess : IDisposable
         var end = Environment.TickCount64 + timeoutMs;
         while (true)
         {
-            lock (events)
+            var found = events.FirstOrDefault(e => (string?)e["eventType"] == type && (match == null || match(e)));
+            if (found != null)
             {
-                var found = events.FirstOrDefault(e => (string?)e["eventType"] == type && (match == null || match(e)));
-                if (found != null)
-                {
-                    events.RemoveRange(0, events.IndexOf(found) + 1);
-                    return found;
-                }
+                events.RemoveRange(0, events.IndexOf(found) + 1);
+                return found;
             }
             if (Environment.TickCount64 > end) throw new TimeoutException("No " + type + " event.");
-            if (lines.TryTake(out var line, 50)) lock (events) events.Add(line);
+            if (lines.TryTake(out var line, 50)) events.Add(line);
         }
     }
 
