@@ -103,10 +103,10 @@ internal sealed class BeltetroMixerProvider : IWaveProvider
             // An unknown id throws. Fields that are absent or of another kind keep their old
             // value.
             if (!tracks.TryGetValue(id, out var t)) throw new InvalidOperationException("Unknown track " + id);
-            if (p.TryGetProperty("localGainDb", out var g) && g.TryGetSingle(out var v)) t.LocalGainDb = Math.Clamp(v, -60, 18);
+            if (p.TryGetProperty("localGainDb", out var g) && g.ValueKind == JsonValueKind.Number && g.TryGetSingle(out var v)) t.LocalGainDb = Math.Clamp(v, -60, 18);
             if (p.TryGetProperty("mute", out var m) && (m.ValueKind == JsonValueKind.True || m.ValueKind == JsonValueKind.False)) t.Mute = m.GetBoolean();
             if (p.TryGetProperty("solo", out var s) && (s.ValueKind == JsonValueKind.True || s.ValueKind == JsonValueKind.False)) t.Solo = s.GetBoolean();
-            if (p.TryGetProperty("pan", out var pn) && pn.TryGetSingle(out var pv)) t.Pan = Math.Clamp(pv, -1, 1);
+            if (p.TryGetProperty("pan", out var pn) && pn.ValueKind == JsonValueKind.Number && pn.TryGetSingle(out var pv)) t.Pan = Math.Clamp(pv, -1, 1);
             if (p.TryGetProperty("routing", out var r) && r.ValueKind == JsonValueKind.Array)
                 t.Routing = ParseRouting(r, t.Channels, WaveFormat.Channels);
         }
@@ -125,9 +125,9 @@ internal sealed class BeltetroMixerProvider : IWaveProvider
             if (source.ValueKind == JsonValueKind.Array)
             {
                 foreach (var target in source.EnumerateArray())
-                    if (target.TryGetInt32(out var ch) && ch >= 1 && ch <= outputs) targets.Add(ch - 1);
+                    if (target.ValueKind == JsonValueKind.Number && target.TryGetInt32(out var ch) && ch >= 1 && ch <= outputs) targets.Add(ch - 1);
             }
-            else if (source.TryGetInt32(out var ch) && ch >= 1 && ch <= outputs) targets.Add(ch - 1);
+            else if (source.ValueKind == JsonValueKind.Number && source.TryGetInt32(out var ch) && ch >= 1 && ch <= outputs) targets.Add(ch - 1);
             result.Add(targets.Distinct().ToArray());
         }
         while (result.Count < sourceChannels) result.Add([]);

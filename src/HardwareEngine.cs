@@ -41,7 +41,7 @@ sealed class UsbDmxEngine:IDisposable{
   if(port is null||!port.IsOpen||(!string.IsNullOrWhiteSpace(name)&&!string.Equals(portName,name,StringComparison.OrdinalIgnoreCase))||mode!=protocol)Configure(p);
   // Non-integer entries become 0, values are clamped to 0–255, and anything past 512 entries is
   // dropped.
-  var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();
+  var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();
   // Byte 0 is the DMX start code, 0 for dimmer data, and channels 1–512 follow it. Channels with
   // no value stay 0, so a short list blacks out the rest of the universe.
   var packet=new byte[513];packet[0]=0;for(int i=0;i<Math.Min(values.Count,512);i++)packet[i+1]=(byte)values[i];frame=packet;
@@ -56,9 +56,9 @@ sealed class UsbDmxEngine:IDisposable{
  public object Close(){lock(gate){CloseLocked();return new{ok=true};}}
  private void CloseLocked(){try{openCancel?.Cancel();}catch{}var thread=openThread;openThread=null;openCancel=null;try{port?.Close();}catch{}try{port?.Dispose();}catch{}port=null;portName=null;
   // Join runs with the gate released because the open-DMX thread takes the same lock to copy the
-  // frame; holding it would stall the join for its full 300 ms. Callers must hold the gate exactly
-  // once, since one Exit/Enter pair is undone here.
-  if(thread is not null&&thread.IsAlive){Monitor.Exit(gate);try{thread.Join(300);}catch{}finally{Monitor.Enter(gate);}}}
+  // frame; holding it would stall the join for its full 300 ms. Every hold is undone and taken back,
+  // since Send reaches here through Configure with the gate held twice.
+  if(thread is not null&&thread.IsAlive){int held=0;while(Monitor.IsEntered(gate)){Monitor.Exit(gate);held++;}try{thread.Join(300);}catch{}finally{while(held-->0)Monitor.Enter(gate);}}}
  public void Dispose(){lock(gate)CloseLocked();}
 }
 

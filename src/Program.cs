@@ -116,14 +116,14 @@ internal sealed class AudioEngine : IDisposable {
         // stop that was neither requested nor at the end, is reported as an early stop or an
         // error. Events are queued here and written by the telemetry timer.
         output.PlaybackStopped+=(_,e)=>{bool wasPlaying=playing;playing=false;double duration=provider.DurationSeconds,position=provider.PositionSeconds;bool naturalEnd=!manualStop&&duration>0&&position>=duration-0.001;if(naturalEnd)playbackEvents.Enqueue(new{eventType="audioFinished",songId=provider.SongId,durationSeconds=duration,backend});if(e.Exception!=null||wasPlaying&&!manualStop&&!naturalEnd)playbackEvents.Enqueue(new{eventType="audioStatus",status=e.Exception==null?"playback-stopped-early":"playback-error",message=e.Exception?.Message??"Windows audio output stopped before the song ended.",songId=provider.SongId,position,duration,backend,deviceId,deviceName,sampleRate,outputChannels,bufferReads=provider.BufferReadCount,lastBufferAgeMs=provider.LastBufferAgeMs});};
-        output.Init(provider);
+        try{output.Init(provider);}catch{CloseOutput();throw;}
     }
     /// <summary>
     /// A position given in the payload is applied first. If playback would start within 1 ms of the
     /// end, it rewinds to 0 so that Play after a finished song starts over. manualStop is cleared
     /// before Play so that a later stop counts as early or natural.
     /// </summary>
-    public object Play(JsonElement p){ lock(gate){ if(p.ValueKind==JsonValueKind.Object&&p.TryGetProperty("position",out var pos)&&pos.ValueKind!=JsonValueKind.Null&&pos.TryGetDouble(out var sp))provider.Seek(sp); if(provider.PositionSeconds>=provider.DurationSeconds-0.001)provider.Seek(0);EnsureOutput();manualStop=false;output!.Play();playing=true;return Status(); } }
+    public object Play(JsonElement p){ lock(gate){ if(p.ValueKind==JsonValueKind.Object&&p.TryGetProperty("position",out var pos)&&pos.ValueKind==JsonValueKind.Number&&pos.TryGetDouble(out var sp))provider.Seek(sp); if(provider.PositionSeconds>=provider.DurationSeconds-0.001)provider.Seek(0);EnsureOutput();manualStop=false;output!.Play();playing=true;return Status(); } }
     public object Pause(){ lock(gate){if(output!=null&&playing){manualStop=true;output.Pause();} playing=false;return Status();} }
     public object Stop(){ lock(gate){manualStop=true;output?.Stop();playing=false;provider.Seek(0);return Status();} }
     /// <summary>
@@ -188,7 +188,7 @@ internal sealed class MidiEngine : IDisposable {
     /// 0–127, e.g. 200 becomes round(99.6)=100. Only values that differ from the last one sent to
     /// this device go out, and switching devices clears that memory so every slot is resent.
     /// </summary>
-    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","")!;int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int mscValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==mscValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,mscValue,channel).RawData);filRougeLast[i]=mscValue;changed++;}return new{sent=changed};}
+    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","")!;int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int mscValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==mscValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,mscValue,channel).RawData);filRougeLast[i]=mscValue;changed++;}return new{sent=changed};}
     public object CloseFilRouge(){filRougeDevice=null;Array.Fill(filRougeLast,null);return new{ok=true};}
     public void Dispose(){lock(gate){CloseInputLocked();foreach(var o in outputs.Values)try{o.Dispose();}catch{}outputs.Clear();}}
 }

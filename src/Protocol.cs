@@ -29,10 +29,10 @@ internal static class Protocol
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() ?? fallback : fallback;
 
     public static int I(JsonElement e, string name, int fallback = 0) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.TryGetInt32(out var v) ? v : fallback;
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var v) ? v : fallback;
 
     public static double D(JsonElement e, string name, double fallback = 0) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.TryGetDouble(out var v) ? v : fallback;
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetDouble(out var v) ? v : fallback;
 
     public static bool B(JsonElement e, string name, bool fallback = false) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && (p.ValueKind == JsonValueKind.True || p.ValueKind == JsonValueKind.False) ? p.GetBoolean() : fallback;

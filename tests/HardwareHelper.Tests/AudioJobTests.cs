@@ -61,6 +61,8 @@ public sealed class AudioJobTests : IDisposable
         status = h.Call("audio.configure", new { sampleRate = 500000, outputChannels = 0 });
         Assert.Equal((192000, 1, "wasapi:standin-stereo"), ((int)status["sampleRate"]!, (int)status["outputChannels"]!, (string?)status["deviceId"]));
         Assert.Equal(2, (int)h.Call("audio.configure", new { outputChannels = 64 })["outputChannels"]!);
+        status = h.Call("audio.configure", new { sampleRate = "44100", outputChannels = "1" });
+        Assert.Equal((48000, 2), ((int)status["sampleRate"]!, (int)status["outputChannels"]!));
         var asio = AsioId(h);
         status = h.Call("audio.configure", new { deviceId = asio, sampleRate = 96000, outputChannels = 64 });
         Assert.Equal(("ASIO", 8), ((string?)status["kind"], (int)status["outputChannels"]!));
@@ -98,7 +100,7 @@ public sealed class AudioJobTests : IDisposable
         h.WaitEvent("audioPosition", e => (double)e["peaks"]!["a"]! > 0 && (double)e["peaks"]!["b"]! > 0);
         Assert.True(Near(h.WaitEvent("audioFinished")["durationSeconds"], 0.4));
         Assert.True(Position(h) >= 0.399);
-        Assert.True((double)h.Call("audio.play")["position"]! < 0.2);
+        Assert.True((double)h.Call("audio.play", new { position = "0.3" })["position"]! < 0.2);
     }
 
     [Fact]
@@ -125,6 +127,7 @@ public sealed class AudioJobTests : IDisposable
         Thread.Sleep(200);
         Assert.True(paused > 0 && Position(h) == paused);
         Assert.True(Near(h.Call("audio.seek", new { position = 2.0 })["position"], 2.0));
+        Assert.Equal(0, (double)h.Call("audio.seek", new { position = "1" })["position"]!);
         Assert.Equal(0, (double)h.Call("audio.stop")["position"]!);
         Assert.True((double)h.Call("audio.play", new { position = 1.5 })["position"]! >= 1.5);
         Assert.Empty(h.Events(300).Where(e => (string?)e["eventType"] == "audioStatus"));
@@ -146,7 +149,7 @@ public sealed class AudioJobTests : IDisposable
         Expect(.25, .25);
         h.Call("audio.updateTrack", new { id = "a", localGainDb = 0, pan = 1 });
         Expect(.2, .25);
-        h.Call("audio.updateTrack", new { id = "b", mute = true });
+        h.Call("audio.updateTrack", new { id = "b", mute = true, localGainDb = "loud", pan = "left" });
         Expect(.2, 0);
         h.Call("audio.updateTrack", new { id = "b", mute = false, solo = true });
         Expect(0, .25);
@@ -177,7 +180,7 @@ public sealed class AudioJobTests : IDisposable
         var peaks = Enumerable.Range(0, 4).Select(c => samples.Where((_, i) => i % 4 == c).Max()).ToArray();
         Assert.Equal([.5f, .2f, 0, .25f], peaks);
 
-        using var routing = JsonDocument.Parse("[[1,2,2,9],3,[5]]");
+        using var routing = JsonDocument.Parse("[[1,2,2,\"4\",9],3,[5],null]");
         var parsed = BeltetroMixerProvider.ParseRouting(routing.RootElement, 2, 8);
         Assert.Equal([[0, 1], [2]], parsed);
         Assert.Equal([[0, 1], [2], [4], []], BeltetroMixerProvider.ParseRouting(routing.RootElement, 4, 8));

@@ -82,6 +82,7 @@ public sealed class MidiJobTests
         Assert.Equal(512, (int)h.Call("filrouge.send", new { output = "midi:0", values })["sent"]!);
         h.Call("filrouge.close");
         Assert.Equal(512, (int)h.Call("filrouge.send", new { output = "midi:0", values })["sent"]!);
+        Assert.Equal(3, (int)h.Call("filrouge.send", new { output = "midi:0", values = new object[] { 0, "200" } })["sent"]!);
     }
 
     [Fact]

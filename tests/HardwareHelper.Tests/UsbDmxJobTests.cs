@@ -94,8 +94,8 @@ public sealed class UsbDmxJobTests : IDisposable
     public void Send_ClampsValuesAndFailsOnceTheInterfaceIsClosed()
     {
         using var h = new HelperProcess();
-        h.Call("usbDmx.send", new { port, mode = "dmxUsbPro", values = new object[] { 300, -5, 1.5, 7 } });
-        Assert.Equal(new byte[] { 0, 255, 0, 0, 7, 0 }, Take()[4..10]);
+        h.Call("usbDmx.send", new { port, mode = "dmxUsbPro", values = new object[] { 300, -5, 1.5, "8", 7 } });
+        Assert.Equal(new byte[] { 0, 255, 0, 0, 0, 7 }, Take()[4..10]);
         Assert.False((bool)h.Call("usbDmx.configure", new { port = "", mode = "dmxUsbPro" })["ok"]!);
         Assert.Equal("USB-DMX port is not configured.", h.Fail("usbDmx.send", new { mode = "dmxUsbPro", values = new[] { 1 } }));
         h.Call("usbDmx.configure", new { port, mode = "dmxUsbPro" });
