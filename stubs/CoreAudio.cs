@@ -4,25 +4,22 @@ using NAudio.Wave;
 
 namespace NAudio.CoreAudioApi;
 
-internal enum DataFlow { Render, Capture, All }
+internal enum DataFlow { Render }
 
-internal enum Role { Console, Multimedia, Communications }
+internal enum Role { Multimedia }
 
-[Flags]
-internal enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+internal enum DeviceState { Active = 1 }
 
-internal enum AudioClientShareMode { Shared, Exclusive }
+internal enum AudioClientShareMode { Shared }
 
 internal sealed class MMDeviceEnumerator : IDisposable
 {
     private static readonly (string Id, string Name, int Channels)[] Endpoints =
         [("standin-stereo", "Stand-in Speakers (2 channels)", 2), ("standin-8ch", "Stand-in Output (8 channels)", 8)];
 
-    public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) =>
-        dataFlow == DataFlow.Capture ? throw new InvalidOperationException("The stand-in has no capture endpoint.") : Create(Endpoints[0]);
+    public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) => Create(Endpoints[0]);
 
-    public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask) =>
-        dataFlow == DataFlow.Capture || !stateMask.HasFlag(DeviceState.Active) ? [] : Endpoints.Select(Create).ToList();
+    public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask) => Endpoints.Select(Create).ToList();
 
     public MMDevice GetDevice(string id) =>
         Create(Endpoints.FirstOrDefault(e => e.Id == id) is { Id: not null } e ? e : throw new ArgumentException("Audio endpoint not found: " + id));
