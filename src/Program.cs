@@ -27,7 +27,7 @@ internal sealed class AudioEngine : IDisposable {
     public AudioEngine(){ telemetry=new(_=>Telemetry(),null,100,20); }
 
     public object ListDevices(){
-        var wasapi=new List<object>(); string? defaultWasapiId=null;
+        var items=new List<object>(); string? defaultWasapiId=null;
         try{
             using var enumerator=new MMDeviceEnumerator();
             using var wasapiDefault=enumerator.GetDefaultAudioEndpoint(DataFlow.Render,Role.Multimedia);
@@ -35,15 +35,15 @@ internal sealed class AudioEngine : IDisposable {
             foreach(var d in enumerator.EnumerateAudioEndPoints(DataFlow.Render,DeviceState.Active)){
                 // A device whose audio client cannot be created stays in the list with 0 channels
                 // and a reason, instead of being dropped.
-                try{ using var client=d.CreateAudioClient(); var fmt=client.MixFormat; wasapi.Add(new{id="wasapi:"+d.ID,name=d.FriendlyName,backend="WASAPI",supportsAsioPanel=false,maxChannels=fmt.Channels,sampleRate=fmt.SampleRate,selected=d.ID==defaultWasapiId}); }
-                catch(Exception ex){ wasapi.Add(new{id="wasapi:"+d.ID,name=d.FriendlyName,backend="WASAPI",supportsAsioPanel=false,maxChannels=0,unavailableReason=ex.Message}); }
+                try{ using var client=d.CreateAudioClient(); var fmt=client.MixFormat; items.Add(new{id="wasapi:"+d.ID,name=d.FriendlyName,backend="WASAPI",supportsAsioPanel=false,maxChannels=fmt.Channels,sampleRate=fmt.SampleRate,selected=d.ID==defaultWasapiId}); }
+                catch(Exception ex){ items.Add(new{id="wasapi:"+d.ID,name=d.FriendlyName,backend="WASAPI",supportsAsioPanel=false,maxChannels=0,unavailableReason=ex.Message}); }
             }
         }catch{}
         string[] asio; try{asio=AsioOut.GetDriverNames();}catch{asio=[];}
         // Drivers are inserted at the front in reverse order, so ASIO entries keep their driver
         // order and come before all WASAPI devices.
-        foreach(var name in asio.Reverse()) wasapi.Insert(0,new{id="asio:"+name,name,backend="ASIO",supportsAsioPanel=true,maxChannels=(int?)null,sampleRate=(int?)null,exclusive=true});
-        return new{items=wasapi,defaultId=defaultWasapiId==null?null:"wasapi:"+defaultWasapiId,asioDrivers=asio.Select(name=>new{id="asio:"+name,name,backend="ASIO",supportsAsioPanel=true,maxChannels=(int?)null,sampleRate=(int?)null,exclusive=true}).ToArray(),asioAvailable=asio.Length>0};
+        foreach(var name in asio.Reverse()) items.Insert(0,new{id="asio:"+name,name,backend="ASIO",supportsAsioPanel=true,maxChannels=(int?)null,sampleRate=(int?)null,exclusive=true});
+        return new{items,defaultId=defaultWasapiId==null?null:"wasapi:"+defaultWasapiId,asioDrivers=asio.Select(name=>new{id="asio:"+name,name,backend="ASIO",supportsAsioPanel=true,maxChannels=(int?)null,sampleRate=(int?)null,exclusive=true}).ToArray(),asioAvailable=asio.Length>0};
     }
     public object Probe(JsonElement p){
         var id=Protocol.S(p,"deviceId","");
@@ -188,7 +188,7 @@ internal sealed class MidiEngine : IDisposable {
     /// 0–127, e.g. 200 becomes round(99.6)=100. Only values that differ from the last one sent to
     /// this device go out, and switching devices clears that memory so every slot is resent.
     /// </summary>
-    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","")!;int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int mscValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==mscValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,mscValue,channel).RawData);filRougeLast[i]=mscValue;changed++;}return new{sent=changed};}
+    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","")!;int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int midiValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==midiValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,midiValue,channel).RawData);filRougeLast[i]=midiValue;changed++;}return new{sent=changed};}
     public object CloseFilRouge(){filRougeDevice=null;Array.Fill(filRougeLast,null);return new{ok=true};}
     public void Dispose(){lock(gate){CloseInputLocked();foreach(var o in outputs.Values)try{o.Dispose();}catch{}outputs.Clear();}}
 }
