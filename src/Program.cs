@@ -48,16 +48,16 @@ internal sealed class AudioEngine : IDisposable {
     public object Probe(JsonElement p){
         var id=Protocol.S(p,"deviceId","");
         // The driver is opened only to read its output count and is released right away.
-        if(id!.StartsWith("asio:",StringComparison.OrdinalIgnoreCase)){ var name=id[5..];if(string.IsNullOrWhiteSpace(name))throw new InvalidOperationException("ASIO driver is not selected.");using var test=new AsioOut(name);return new{id,maxChannels=test.DriverOutputChannelCount,backend="ASIO"};}
+        if(id.StartsWith("asio:",StringComparison.OrdinalIgnoreCase)){ var name=id[5..];if(string.IsNullOrWhiteSpace(name))throw new InvalidOperationException("ASIO driver is not selected.");using var test=new AsioOut(name);return new{id,maxChannels=test.DriverOutputChannelCount,backend="ASIO"};}
         using var enumerator=new MMDeviceEnumerator();
-        using var d=id!.StartsWith("wasapi:",StringComparison.OrdinalIgnoreCase)?enumerator.GetDevice(id[7..]):enumerator.GetDefaultAudioEndpoint(DataFlow.Render,Role.Multimedia);
+        using var d=id.StartsWith("wasapi:",StringComparison.OrdinalIgnoreCase)?enumerator.GetDevice(id[7..]):enumerator.GetDefaultAudioEndpoint(DataFlow.Render,Role.Multimedia);
         using var client=d.CreateAudioClient(); return new{id="wasapi:"+d.ID,maxChannels=client.MixFormat.Channels,backend="WASAPI"};
     }
     public object Configure(JsonElement p){
         // Sample rate is clamped to 8000–192000 and channels to 1–64, then clamped again to what
         // the device reports. The old output is closed before any probing, so a failure leaves no
         // output open and the previous device fields unchanged.
-        lock(gate){ var id=Protocol.S(p,"deviceId","")!; var rate=Math.Clamp(Protocol.I(p,"sampleRate",48000),8000,192000); var requested=Math.Clamp(Protocol.I(p,"outputChannels",2),1,64); CloseOutput();
+        lock(gate){ var id=Protocol.S(p,"deviceId",""); var rate=Math.Clamp(Protocol.I(p,"sampleRate",48000),8000,192000); var requested=Math.Clamp(Protocol.I(p,"outputChannels",2),1,64); CloseOutput();
             if(id.StartsWith("asio:",StringComparison.OrdinalIgnoreCase)){ var name=id[5..];if(string.IsNullOrWhiteSpace(name))throw new InvalidOperationException("ASIO driver is not selected.");using var test=new AsioOut(name); var max=test.DriverOutputChannelCount;if(max<1)throw new InvalidOperationException("ASIO driver has no usable outputs.");requested=Math.Min(requested,max);if(!test.IsSampleRateSupported(rate))throw new InvalidOperationException($"ASIO driver does not support {rate} Hz.");backend="asio";asioDriverName=name;deviceId=id;deviceName=name;maxOutputChannels=max; }
             else { using var enumerator=new MMDeviceEnumerator(); MMDevice d=id.StartsWith("wasapi:",StringComparison.OrdinalIgnoreCase)?enumerator.GetDevice(id[7..]):enumerator.GetDefaultAudioEndpoint(DataFlow.Render,Role.Multimedia); using(d){using var client=d.CreateAudioClient();var fmt=client.MixFormat;if(fmt.Channels<1)throw new InvalidOperationException("Windows device has no usable outputs.");requested=Math.Min(requested,fmt.Channels);backend="wasapi";asioDriverName=null;deviceId="wasapi:"+d.ID;deviceName=d.FriendlyName;maxOutputChannels=fmt.Channels;} }
             sampleRate=rate;outputChannels=requested;provider.Configure(rate,requested); return Status(); }
@@ -90,7 +90,7 @@ internal sealed class AudioEngine : IDisposable {
         // decoding needs the engine sample rate. A missing file throws and no track from this call
         // is loaded.
         lock(gate){ if(deviceId==null)Configure(default); var loaded=new List<TrackState>();
-            if(p.TryGetProperty("tracks",out var trackArray)&&trackArray.ValueKind==JsonValueKind.Array)foreach(var t in trackArray.EnumerateArray()){ var path=Protocol.S(t,"path","")!;if(!File.Exists(path))throw new FileNotFoundException(path); var samples=ReadAllSamples(path,sampleRate,out var channels);
+            if(p.TryGetProperty("tracks",out var trackArray)&&trackArray.ValueKind==JsonValueKind.Array)foreach(var t in trackArray.EnumerateArray()){ var path=Protocol.S(t,"path","");if(!File.Exists(path))throw new FileNotFoundException(path); var samples=ReadAllSamples(path,sampleRate,out var channels);
                 var frames=channels>0?samples.LongLength/channels:0;
                 // Without an explicit routing, source channel n plays on output n, and source
                 // channels beyond the output count are dropped. For example, 4 source channels on
@@ -99,10 +99,10 @@ internal sealed class AudioEngine : IDisposable {
                 // Offset and earliest are converted from seconds to frames at the engine rate, so
                 // 1.5 s at 48000 Hz is 72000 frames. Earliest is floored at 0, while offset may be
                 // negative.
-                loaded.Add(new TrackState{Id=Protocol.S(t,"id",Path.GetFileName(path))!,Samples=samples,Channels=channels,Frames=frames,OffsetFrames=(long)Math.Round(Protocol.D(t,"offsetSeconds",0)*sampleRate),
+                loaded.Add(new TrackState{Id=Protocol.S(t,"id",Path.GetFileName(path)),Samples=samples,Channels=channels,Frames=frames,OffsetFrames=(long)Math.Round(Protocol.D(t,"offsetSeconds",0)*sampleRate),
                     EarliestFrames=(long)Math.Round(Math.Max(0,Protocol.D(t,"earliestSeconds",0))*sampleRate),CanonicalGainDb=(float)Protocol.D(t,"gainDb",0),LocalGainDb=(float)Protocol.D(t,"localGainDb",0),
                     Mute=Protocol.B(t,"mute",false),Solo=Protocol.B(t,"solo",false),Pan=(float)Math.Clamp(Protocol.D(t,"pan",0),-1,1),Routing=routing});}
-            provider.Load(Protocol.S(p,"songId","")!,Protocol.D(p,"durationSeconds",0),loaded); return new{songId=provider.SongId,durationSeconds=provider.DurationSeconds,tracks=loaded.Select(t=>new{t.Id,t.Channels,t.Frames})};
+            provider.Load(Protocol.S(p,"songId",""),Protocol.D(p,"durationSeconds",0),loaded); return new{songId=provider.SongId,durationSeconds=provider.DurationSeconds,tracks=loaded.Select(t=>new{t.Id,t.Channels,t.Frames})};
         }
     }
     /// <summary>
@@ -169,14 +169,14 @@ internal sealed class MidiEngine : IDisposable {
     /// Selecting the input already open returns without reopening it. Only channel messages
     /// 0x80–0xE0 are forwarded, and channel is reported as 1–16.
     /// </summary>
-    public object ConfigureInput(JsonElement p){var id=Protocol.S(p,"input","")!;lock(gate){if(string.IsNullOrWhiteSpace(id)){CloseInputLocked();return new{input=(string?)null,ok=false};}int device=ParseInput(id);if(device<0||device>=MidiIn.NumberOfDevices)throw new InvalidOperationException("Selected MIDI input is unavailable.");if(input!=null&&inputDevice==device)return new{input=$"midi-in:{device}",ok=true};CloseInputLocked();var name=MidiIn.DeviceInfo(device).ProductName;var next=new MidiIn(device);next.MessageReceived+=(_,e)=>{var raw=e.RawMessage;int status=raw&0xFF;int command=status&0xF0;if(command<0x80||command>0xE0)return;Protocol.Write(new{eventType="midiInput",input=$"midi-in:{device}",inputName=name,status=command,channel=(status&0x0F)+1,data1=(raw>>8)&0x7F,data2=(raw>>16)&0x7F,rawMessage=raw,timestamp=e.Timestamp});};next.ErrorReceived+=(_,e)=>Protocol.Write(new{eventType="midiInputError",input=$"midi-in:{device}",inputName=name,status="MIDI input receive error",rawMessage=e.RawMessage,timestamp=e.Timestamp});next.Start();input=next;inputDevice=device;return new{input=$"midi-in:{device}",inputName=name,ok=true};}}
+    public object ConfigureInput(JsonElement p){var id=Protocol.S(p,"input","");lock(gate){if(string.IsNullOrWhiteSpace(id)){CloseInputLocked();return new{input=(string?)null,ok=false};}int device=ParseInput(id);if(device<0||device>=MidiIn.NumberOfDevices)throw new InvalidOperationException("Selected MIDI input is unavailable.");if(input!=null&&inputDevice==device)return new{input=$"midi-in:{device}",ok=true};CloseInputLocked();var name=MidiIn.DeviceInfo(device).ProductName;var next=new MidiIn(device);next.MessageReceived+=(_,e)=>{var raw=e.RawMessage;int status=raw&0xFF;int command=status&0xF0;if(command<0x80||command>0xE0)return;Protocol.Write(new{eventType="midiInput",input=$"midi-in:{device}",inputName=name,status=command,channel=(status&0x0F)+1,data1=(raw>>8)&0x7F,data2=(raw>>16)&0x7F,rawMessage=raw,timestamp=e.Timestamp});};next.ErrorReceived+=(_,e)=>Protocol.Write(new{eventType="midiInputError",input=$"midi-in:{device}",inputName=name,status="MIDI input receive error",rawMessage=e.RawMessage,timestamp=e.Timestamp});next.Start();input=next;inputDevice=device;return new{input=$"midi-in:{device}",inputName=name,ok=true};}}
     public object CloseInput(){lock(gate){CloseInputLocked();return new{ok=true};}}
     void CloseInputLocked(){try{input?.Stop();}catch{}try{input?.Dispose();}catch{}input=null;inputDevice=null;}
     /// <summary>
     /// The top-level channel wins over the event's channel, and the result is clamped to 1–16. All
     /// data bytes are clamped to 0–127, and unknown types throw before anything is sent.
     /// </summary>
-    public object Send(JsonElement p){var output=Protocol.S(p,"output","")!;var ev=p.TryGetProperty("event",out var e)?e:default;int channel=Math.Clamp(Protocol.I(p,"channel",Protocol.I(ev,"channel",1)),1,16);var type=Protocol.S(ev,"type","")!.ToLowerInvariant();MidiMessage msg=type switch{"program_change" or "program"=>MidiMessage.ChangePatch(Math.Clamp(Protocol.I(ev,"program",0),0,127),channel),"cc" or "control_change"=>MidiMessage.ChangeControl(Math.Clamp(Protocol.I(ev,"control",Protocol.I(ev,"controller",0)),0,127),Math.Clamp(Protocol.I(ev,"value",0),0,127),channel),"note_on"=>MidiMessage.StartNote(Math.Clamp(Protocol.I(ev,"note",0),0,127),Math.Clamp(Protocol.I(ev,"velocity",127),0,127),channel),"note_off"=>MidiMessage.StopNote(Math.Clamp(Protocol.I(ev,"note",0),0,127),Math.Clamp(Protocol.I(ev,"velocity",0),0,127),channel),_=>throw new InvalidOperationException("Unsupported MIDI event type: "+type)};Port(output).Send(msg.RawData);return new{sent=true};}
+    public object Send(JsonElement p){var output=Protocol.S(p,"output","");var ev=p.TryGetProperty("event",out var e)?e:default;int channel=Math.Clamp(Protocol.I(p,"channel",Protocol.I(ev,"channel",1)),1,16);var type=Protocol.S(ev,"type","").ToLowerInvariant();MidiMessage msg=type switch{"program_change" or "program"=>MidiMessage.ChangePatch(Math.Clamp(Protocol.I(ev,"program",0),0,127),channel),"cc" or "control_change"=>MidiMessage.ChangeControl(Math.Clamp(Protocol.I(ev,"control",Protocol.I(ev,"controller",0)),0,127),Math.Clamp(Protocol.I(ev,"value",0),0,127),channel),"note_on"=>MidiMessage.StartNote(Math.Clamp(Protocol.I(ev,"note",0),0,127),Math.Clamp(Protocol.I(ev,"velocity",127),0,127),channel),"note_off"=>MidiMessage.StopNote(Math.Clamp(Protocol.I(ev,"note",0),0,127),Math.Clamp(Protocol.I(ev,"velocity",0),0,127),channel),_=>throw new InvalidOperationException("Unsupported MIDI event type: "+type)};Port(output).Send(msg.RawData);return new{sent=true};}
     /// <summary>
     /// Sends All Notes Off (123) and All Sound Off (120) on all 16 channels of every opened output.
     /// A failure on one send does not stop the rest.
@@ -188,7 +188,7 @@ internal sealed class MidiEngine : IDisposable {
     /// 0–127, e.g. 200 becomes round(99.6)=100. Only values that differ from the last one sent to
     /// this device go out, and switching devices clears that memory so every slot is resent.
     /// </summary>
-    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","")!;int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int midiValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==midiValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,midiValue,channel).RawData);filRougeLast[i]=midiValue;changed++;}return new{sent=changed};}
+    public object FilRouge(JsonElement p){string output=Protocol.S(p,"output","");int device=ParseDevice(output);var port=Port(output);if(filRougeDevice!=device){Array.Fill(filRougeLast,null);filRougeDevice=device;}var values=p.TryGetProperty("values",out var arr)&&arr.ValueKind==JsonValueKind.Array?arr.EnumerateArray().Select(v=>v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out var n)?Math.Clamp(n,0,255):0).Take(512).ToList():new List<int>();while(values.Count<512)values.Add(0);int changed=0;for(int i=0;i<512;i++){int midiValue=(int)Math.Round(values[i]*127.0/255.0);if(filRougeLast[i]==midiValue)continue;int channel=i/128+1;int controller=i%128;port.Send(MidiMessage.ChangeControl(controller,midiValue,channel).RawData);filRougeLast[i]=midiValue;changed++;}return new{sent=changed};}
     public object CloseFilRouge(){filRougeDevice=null;Array.Fill(filRougeLast,null);return new{ok=true};}
     public void Dispose(){lock(gate){CloseInputLocked();foreach(var o in outputs.Values)try{o.Dispose();}catch{}outputs.Clear();}}
 }
